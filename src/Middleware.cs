@@ -479,7 +479,7 @@ namespace MelleLia
             HTTP(BuildURL(uri), BuildAuthHeader(), "POST", data, callback, onError);
         }
 
-        public void RestPut(string uri, string data, Action<Stream> callback, Action<MiddlewareException> onError = null)
+        public void RestPut(string uri, object data, Action<Stream> callback, Action<MiddlewareException> onError = null)
         {
             HTTP(BuildURL(uri), BuildAuthHeader(), "PUT", data, callback, onError);
         }

@@ -51,7 +51,7 @@ namespace MelleLia
             // With the defaults of 300 and 298 nothing changes. If Request.Timeout is 299 or more
             // it is cut to Timeout - 2 (298), so the device gives up before the client stops
             // polling.
-            if (Timeout < TransactionRequest.Timeout + 1)
+            if (Timeout < TransactionRequest.Timeout + 2)
                 TransactionRequest.Timeout = Timeout - 2;
         }
 
