@@ -84,6 +84,9 @@ namespace MelleLia.Tests
             return Assert.IsType<string>(Result(done => call(stream => done(new StreamReader(stream).ReadToEnd()), done)));
         }
 
+        /// <summary>
+        /// The next value that a callback added, waiting 30 s at most.
+        /// </summary>
         public static T Take<T>(BlockingCollection<T> values)
         {
             Assert.True(values.TryTake(out T value, TimeSpan.FromSeconds(30)), "no callback within 30 s");

@@ -28,7 +28,7 @@ namespace MelleLia.Tests
             Assert.Contains("\"type\":\"list\"", fixture.Get("mellelia/devices"));
 
             var wrongPin = new Middleware(ApiKey, "654321");
-            var error = Assert.IsType<MiddlewareException>(Result(done => wrongPin.LoadDeviceByKey(fixture.PairedDevice.DeviceKey, done, done)));
+            var error = Assert.IsType<MiddlewareException>(Result(done => wrongPin.LoadDeviceByKey("sa_any", done, done)));
             Assert.Equal("Invalid api key or pin", error.Message);
         }
 
