@@ -21,6 +21,7 @@ namespace Gateway
         private readonly List<Terminal> devices = new List<Terminal>();
         private readonly Dictionary<string, Payment> payments = new Dictionary<string, Payment>();
         private int refnum = 3100000;
+        private int serial;
 
         public Terminals(string apiKey, string pin)
         {
@@ -56,7 +57,7 @@ namespace Gateway
                             Name = (string)registration["device_name"],
                             TerminalType = type,
                             Settings = new JObject { ["timeout"] = 298, ["enable_standalone"] = type == "standalone", ["share_device"] = false },
-                            Details = new JObject { ["make"] = "Stand-in", ["model"] = type, ["revision"] = "1", ["serial"] = (devices.Count + 1).ToString("D8") },
+                            Details = new JObject { ["make"] = "Stand-in", ["model"] = type, ["revision"] = "1", ["serial"] = (++serial).ToString("D8") },
                             Config = new JObject { ["enable_emv"] = true, ["enable_debit_msr"] = true, ["tip_adjust"] = false, ["enable_contactless"] = true },
                         };
                         device.IssuePairingCode();
