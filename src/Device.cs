@@ -94,7 +94,7 @@ namespace MelleLia
         /// </summary>
         /// <param name="callback"></param>
         #region Refresh
-        public void Refresh(System.Action<string> callback)
+        public void Refresh(System.Action<string> callback, System.Action<MiddlewareException> onError = null)
         {
             //get
             mw.RestGet("mellelia/devices/" + DeviceKey,
@@ -106,12 +106,11 @@ namespace MelleLia
                     // PopulateObject merges the reply into this instance; fields absent from the
                     // JSON keep their previous values.
                     JsonConvert.PopulateObject(response, this);
-                    // The status is passed on only on success; no error handler is given, so a
-                    // failed request never invokes the callback and a polling chain relying on it
-                    // stops.
+                    // The status is passed on only on success; a failed request goes to onError
+                    // instead, where the polling chains re-arm their timer.
                     callback(this.Status);
                 },
-                null);
+                onError);
         }
         #endregion
 
@@ -189,6 +188,7 @@ namespace MelleLia
             {
                 _runningReg = false;
                 _timerReg.Dispose();
+                _timerReg = null;
                 return;
             }
 
@@ -196,6 +196,7 @@ namespace MelleLia
             _callbackReg = callback;
 
             // Create new timer
+            _timerReg?.Dispose();
             _timerReg = new System.Threading.Timer(new System.Threading.TimerCallback(TimerRegistration), null, POLLING_INTERVAL, System.Threading.Timeout.Infinite);
         }
 
@@ -214,6 +215,7 @@ namespace MelleLia
                        {
                            _callbackReg();
                            _timerReg.Dispose();
+                           _timerReg = null;
                        }
                        else
                        {
@@ -224,6 +226,12 @@ namespace MelleLia
                                _timerReg.Change(POLLING_INTERVAL, System.Threading.Timeout.Infinite);
                        }
                    }
+               },
+               // A failed poll is followed by the next one, as an unfinished pairing is.
+               emw =>
+               {
+                   if (_runningReg == true && _timerReg != null)
+                       _timerReg.Change(POLLING_INTERVAL, System.Threading.Timeout.Infinite);
                }
                );
         }
@@ -247,14 +255,16 @@ namespace MelleLia
             {
                 _runningStatus = false;
                 _timer.Dispose();
+                _timer = null;
                 return;
             }
 
-            // Calling this again creates a new timer without disposing the previous one, so both
-            // keep firing the same handler.
+            // Calling this again replaces the previous timer, which is disposed first, so only one
+            // keeps firing the handler.
             _runningStatus = true;
 
             // Create new timer
+            _timer?.Dispose();
             _timer = new System.Threading.Timer(new System.Threading.TimerCallback(TimerRefresh), null, POLLING_INTERVAL, System.Threading.Timeout.Infinite); 
         }
 
@@ -289,6 +299,12 @@ namespace MelleLia
                             }
                         }
                     }
+                },
+                // A failed poll is followed by the next one, as an unchanged status is.
+                emw =>
+                {
+                    if (_runningStatus == true && _timer != null)
+                        _timer.Change(POLLING_INTERVAL, System.Threading.Timeout.Infinite);
                 }
             );
         }
@@ -327,8 +343,8 @@ namespace MelleLia
             DisableRegTimer();
 
             if (disposed == true) return;
-            // With no timer ever created, disposed stays false, so a later Dispose repeats this
-            // work.
+            // With no timer left (none created, or each already stopped), disposed stays false,
+            // so a later Dispose repeats this work.
             if (_timer == null && _timerReg == null) return;
 
             if (_timer != null) _timer.Dispose();

@@ -418,6 +418,13 @@ namespace MelleLia
                                              {
                                                  HandleWebException(method, ex, onError);
                                              }
+                                             catch (Exception ex)
+                                             {
+                                                 // A reply the callback cannot handle, such as
+                                                 // malformed JSON, also ends in onError.
+                                                 Debug(" # " + method + "() Exception: " + ex.Message);
+                                                 onError?.Invoke(new MiddlewareException("Error communicating with gateway", ex));
+                                             }
                                          }, null);
             }
             catch (WebException exw)

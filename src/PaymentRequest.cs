@@ -142,11 +142,12 @@ namespace MelleLia
         public void CancelTransaction(Action<string> callback, Action<MiddlewareException> onError = null)
         {
             // The timer is stopped before the running check, so polling stops even when the method
-            // then throws. _running itself is not cleared here.
+            // then throws. Clearing _running keeps a poll still in flight from re-arming it.
             if (_timer != null)
                 _timer.Dispose();
             if (!_running)
                 throw new MiddlewareException("Payment request not running");
+            _running = false;
             mw.RestDelete("mellelia/payrequests/" + RequestKey, (x) =>
             {
                 new StreamReader(x).ReadToEnd();
@@ -192,7 +193,7 @@ namespace MelleLia
                     _onStatusUpdate(Status);
                 // The timer is re-armed for another interval. If the RestGet fails, the error
                 // callback does not re-arm it, so polling stops after the first error.
-                if (_timer != null || _running)
+                if (_timer != null && _running)
                     _timer.Change(POLLING_INTERVAL, System.Threading.Timeout.Infinite);
             }, (emw) => { if (_onError != null) _onError(emw); });
         }

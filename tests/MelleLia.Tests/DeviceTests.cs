@@ -3,6 +3,7 @@ namespace MelleLia.Tests
     using System;
     using System.Collections.Concurrent;
     using System.Linq;
+    using System.Net;
     using System.Threading;
     using System.Threading.Tasks;
     using Newtonsoft.Json.Linq;
@@ -47,6 +48,22 @@ namespace MelleLia.Tests
         }
 
         [Fact]
+        public void PollingGoesOnAfterAFailedPoll()
+        {
+            Device device = fixture.Register("Unreachable terminal");
+            var calls = new BlockingCollection<string>();
+            // The first poll, 5 s on, cannot reach the gateway; the next one can.
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:1");
+            device.OnRegistrationComplete(() => calls.Add("paired"));
+            device.OnStatusChange(status => calls.Add(status));
+            Thread.Sleep(6000);
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + fixture.Gateway.Port);
+
+            Assert.Equal(new[] { "connected", "paired" }, new[] { Take(calls), Take(calls) }.OrderBy(s => s));
+            device.Dispose();
+        }
+
+        [Fact]
         public void LoadDeviceByKeyReturnsTheTerminalOrTheGatewaysError()
         {
             Device registered = fixture.PairedDevice;
@@ -73,6 +90,11 @@ namespace MelleLia.Tests
             await Task.Run(() => fixture.Middleware.LoadDevices(device => listed.Enqueue(device.DeviceKey))).WaitAsync(TimeSpan.FromSeconds(30));
             Assert.Subset(listed.ToHashSet(), registered.ToHashSet());
             Assert.Equal(listed.Count, listed.Distinct().Count());
+
+            // A failure while a page is handled ends the listing with onError instead of blocking it.
+            var errors = new ConcurrentQueue<MiddlewareException>();
+            await Task.Run(() => fixture.Middleware.LoadDevices(device => throw new FormatException(), errors.Enqueue)).WaitAsync(TimeSpan.FromSeconds(30));
+            Assert.IsType<FormatException>(Assert.Single(errors).InnerException);
         }
 
         [Fact]
