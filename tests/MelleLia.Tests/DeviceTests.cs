@@ -53,11 +53,12 @@ namespace MelleLia.Tests
             Device device = fixture.Register("Unreachable terminal");
             var calls = new BlockingCollection<string>();
             // The first poll, 5 s on, cannot reach the gateway; the next one can.
+            IWebProxy gateway = WebRequest.DefaultWebProxy;
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:1");
             device.OnRegistrationComplete(() => calls.Add("paired"));
             device.OnStatusChange(status => calls.Add(status));
             Thread.Sleep(6000);
-            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + fixture.Gateway.Port);
+            WebRequest.DefaultWebProxy = gateway;
 
             Assert.Equal(new[] { "connected", "paired" }, new[] { Take(calls), Take(calls) }.OrderBy(s => s));
             device.Dispose();
