@@ -230,7 +230,7 @@ namespace MelleLia
                                         // The server's total and the running offset decide whether
                                         // another page is requested. For example, with total 25
                                         // and pages of 10, the offsets are 0, 10 and 20.
-                                        total = ((JToken)response).Value<int>("total");
+                                        total = response.Value<int>("total");
                                         offset += data.Count;
                                         getDevicesDone.Set();
                                     }
@@ -409,7 +409,7 @@ namespace MelleLia
                                                  // The using block disposes the response as soon as
                                                  // the callback returns. The callback must finish
                                                  // reading the stream before it returns.
-                                                 using (var response = (HttpWebResponse)request.EndGetResponse(x))
+                                                 using (var response = request.EndGetResponse(x))
                                                  {
                                                      callback?.Invoke(response.GetResponseStream());
                                                  }
