@@ -206,8 +206,7 @@ namespace MelleLia
                 int processed = 0, total = 1, offset = 0;
                 while (processed < total)
                 {
-                    string offsetQ = "?offset=" + offset;
-                    RestGet("mellelia/devices" + offsetQ,
+                    RestGet("mellelia/devices?offset=" + offset,
                             (x) =>
                             {
                                 try

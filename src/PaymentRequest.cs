@@ -78,10 +78,9 @@ namespace MelleLia
                 // callback, and both are routed to onError. If onError is null, both are dropped.
                 mw.RestGet("mellelia/payrequests/" + RequestKey, (x) =>
                 {
-                    string response;
                     using (StreamReader sr = new StreamReader(x))
                     {
-                        response = sr.ReadToEnd();
+                        string response = sr.ReadToEnd();
                         Middleware.Debug(" - received: " + response);
                         // Fills this instance in place, so RequestKey, Status and Result are
                         // overwritten with whatever the server sends back.
